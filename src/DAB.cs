@@ -145,6 +145,37 @@ namespace DABRadio
 
         #endregion
 
+        public override void CF_pluginInit()
+        {
+            try
+            {
+                CF3_initPlugin(PluginName, true);
+                WriteLog("CF_pluginInit");
+
+                // Three ticks from a press on the favourites list make a long press.
+                _tapholdtimer = new System.Windows.Forms.Timer { Interval = 300 };
+                _tapholdtimer.Tick += TapholdtimerTick;
+                // One-shot: holds a DAB preview prompt on the station text for three seconds.
+                _clearStationTextflagTimer = new System.Windows.Forms.Timer { Interval = 3000 };
+                _clearStationTextflagTimer.Tick += ClearStationTextflagTimerTick;
+
+                // The radio comes first, because a first run's LoadFavourites saves its current
+                // station; the skin's list replaces _favLst before LoadSettings fills it.
+                DABSetupRadio();
+                CF_localskinsetup();
+                LoadSettings();
+
+                CF_events.applicationLoaded += CfEventsApplicationLoaded;
+                CF_events.applicationClosing += CfEventsApplicationClosing;
+                SystemEvents.PowerModeChanged += SystemEventsPowerModeChanged;
+            }
+            catch (Exception ex)
+            {
+                WriteLog("CF_pluginInit EXCEPTION " + ex.Message);
+                CFTools.writeError(ex.Message, ex.StackTrace);
+            }
+        }
+
         public override void CF_localskinsetup()
         {
             WriteLog("CF_localskinsetup");
@@ -164,7 +195,7 @@ namespace DABRadio
             
             CF_updateText("FREQ", "");
 
-            CF_createButtonClick("DabFm", DabFmClick);
+            CF_createButtonClick("DabFM", DabFmClick);
             CF_createButtonClick("Scan", ScanClick);
             CF_createButtonClick("Tune", TuneClick);
             CF_createButtonClick("BackTune", BacktuneClick);
@@ -470,7 +501,7 @@ namespace DABRadio
                 if (_dabRadioLineDev == "" || _isCFSuspending) return;
                 if (_isDabPlaying)
                 {
-                    CF_setMixerMute(_dabRadioLineDev, _dabRadioLineDev, true, true);
+                    CF_setMixerMute(_dabRadioLineDev, _dabRadioLine, true, true);
                 }
             }
             catch (Exception e)
@@ -501,7 +532,7 @@ namespace DABRadio
                 WriteLog("CF_pluginResume():  dabPlaying = " + _isDabPlaying+", _isBufferDabRadio = "+ _isBufferDabRadio);
                 WriteLog("CF_pluginResume(): Sending UNMUTE command");
                 DabRadioPowerUp();
-                CF_setMixerMute(_dabRadioLineDev, _dabRadioLineDev, false, true);
+                CF_setMixerMute(_dabRadioLineDev, _dabRadioLine, false, true);
             }
             catch (Exception e)
             {
@@ -1829,7 +1860,7 @@ namespace DABRadio
                     else //_isBufferDabRadio
                     {
                         CF_updateBufferStatus(CF_params.pluginName, _isBufferDabRadio);
-                        CF_setMixerMute(_dabRadioLineDev, _dabRadioLineDev, false, true);
+                        CF_setMixerMute(_dabRadioLineDev, _dabRadioLine, false, true);
                         CF_initRecord(_dabRadioLineDev, _dabRadioLine);
                         CF_clearRecordBuffer(true);
                     }
@@ -1914,8 +1945,8 @@ namespace DABRadio
         #endregion
 
         // constants
-        public static string Logfile = CFTools.AppDataPath + "\\plugins\\DAB\\DABRadio.log";
-        public static string Configfile = CFTools.AppDataPath + "\\plugins\\DAB\\config.xml";
+        public static string Logfile = CFTools.AppDataPath + "\\Plugins\\DAB\\DABRadio.log";
+        public static string Configfile = CFTools.AppDataPath + "\\Plugins\\DAB\\config.xml";
         
         private const string ConfigSection = "/APPCONFIG/";
         private const string LanguageAppSection = "/APPLANG/DABRADIO/";

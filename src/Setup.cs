@@ -1,5 +1,6 @@
 using System;
 using centrafuse.Plugins;
+using CFControls = centrafuse.Plugins.CFControls;
 using System.Windows.Forms;
 
 namespace DABRadio

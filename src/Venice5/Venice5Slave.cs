@@ -208,7 +208,7 @@ namespace DABRadio.Venice5
     public string Version()
     {
       Assembly assembly = Assembly.GetExecutingAssembly();
-      return ("Version not implemented");
+      return assembly.GetName().Version.ToString();
     }
 
     #endregion

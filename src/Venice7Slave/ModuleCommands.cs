@@ -30,6 +30,32 @@ namespace DABRadio.Venice7Slave
         DABStatus4 = 0x04,
         DABOnClear = 0x80,
         DABOn = 0x81,
-        FMOn = 0xA1
+        FMOn = 0xA1,
+
+        // The names Venice7Slave sends by, each the same value as the command it stands for.
+        PowerManager_PowerOff = RadioOff,
+        PowerManager_Init = DABOnClear,
+        PowerManager_DABON = DABOn,
+        PowerManager_FMON = FMOn,
+        DABScan_Start = DABScan,
+        DABStation_PreviewPreviousService = DABScrollDown,
+        DABStation_PreviewNextService = DABScrollUp,
+        DABStation_PreviewLastService = DABLast,
+        DABStation_PreviewFirstService = DABFirst,
+        DABTune_Service = DABTune,
+        DABStatus_ServiceInfo = Station,
+        DABStatus_EnsembleInfo = TimeDate,
+        DABStatus_SignalInfo = DigitalSignal,
+        DABStatus_EnsembleStatus = DABStatus3,
+        DABStatus_RFSignalStrength = DABStatus4,
+        FMTuner_ScanUp = FMScanUp,
+        FMTuner_ScanDown = FMScanDown,
+        FMTuner_GotoFrequency = FMTune,
+        FMTuner_Tune = FMTuneUp,
+        FMTuner_TuneDown = FMTuneDown,
+        FMTuner_StopScan = FMTuneUp,
+        FMTuner_ForceMono = FMMono,
+        FMTuner_AutoStereo = FMAuto,
+        FMTuner_RxStatus = FMStatusFull
     }
 }

@@ -465,7 +465,7 @@ namespace DABRadio.Venice7Slave
         public string Version()
         {
             var assembly = Assembly.GetExecutingAssembly();
-            return "Version not implemented";
+            return assembly.GetName().Version.ToString();
         }
 
 
@@ -591,8 +591,7 @@ namespace DABRadio.Venice7Slave
 
                     ModuleCommand ModuleCommand = (ModuleCommand)_queue.Peek();
 
-                    // This reads one byte past Data.Length, so every call, including ones with an
-                    // empty data array, throws IndexOutOfRange on Data[Data.Length].
+                    // The command byte goes first, then the data.
                     int LengthBufferToSend = 1 + ModuleCommand.Data.Length;
 
                     // Build the send buffer from the queued module command
@@ -604,7 +603,8 @@ namespace DABRadio.Venice7Slave
                     // byte can take two bytes of the 256-byte buffer.
                     for (int i = 0; i < LengthBufferToSend; i++)
                     {
-                        switch (ModuleCommand.Data[i])
+                        byte txByte = (i == 0) ? ModuleCommand.Command : ModuleCommand.Data[i - 1];
+                        switch (txByte)
                         {
                             case 0xC0:                              // SLIP packet in data, replace with Radio escape code
                                 buff[DestBuffIndex++] = 0xDB;
@@ -615,7 +615,7 @@ namespace DABRadio.Venice7Slave
                                 buff[DestBuffIndex] = 0xDD;
                                 break;
                             default:                                // Not a SLIP packet, just send the byte
-                                buff[DestBuffIndex] = ModuleCommand.Data[i];
+                                buff[DestBuffIndex] = txByte;
                                 break;
                         }
 
