@@ -61,10 +61,7 @@ namespace centrafuse.Plugins
             {
                 form.Controls.Add(input);
             }
-            else
-            {
-                form.Controls.Add(new Label { Text = title, Dock = DockStyle.Fill });
-            }
+            form.Controls.Add(new Label { Text = title, Dock = DockStyle.Top });
             if (dialog != CF_Dialogs.OK)
                 form.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom });
             form.Controls.Add(ok);

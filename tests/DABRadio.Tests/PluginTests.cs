@@ -104,9 +104,12 @@ namespace DABRadio.Tests
         }
 
         [Fact]
-        public void BandAndStereoButtonsShowTheirTextAndSaveMono()
+        public void BandScanAndStereoButtonsShowTheirTextAndSaveMono()
         {
             var plugin = Host.Start();
+
+            plugin.Skin("Scan").Press();
+            Assert.Equal("Scan", plugin.Skin("LBLTEXT").Text);
 
             plugin.Skin("DabFM").Press();
             Assert.Equal("FM", plugin.Skin("LBLTEXT").Text);
