@@ -721,8 +721,8 @@ namespace DABRadio
 
                 _favStationsList = LoadFavourites();
                 WriteLog("_favStationsList loaded with " + _favStationsList.Count + " favourite stations.");
-                // Items are appended to whatever the list already holds. Each reload through setup
-                // adds the favourites again.
+                // The list is refilled, so a reload through setup does not add the favourites again.
+                _favLst.Items.Clear();
                 foreach (Station s in _favStationsList)
                 {
                     var item = new CFListViewItem(s.StationName, "MainPanel");

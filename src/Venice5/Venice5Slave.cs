@@ -1569,9 +1569,8 @@ namespace DABRadio.Venice5
 
       if (_isStationScanning)
       {
-        // Uses <=, so one more station reply than the found count is stored before the scanned
-        // list is raised.
-        if (_dabChannelsFoundProgress <= _dabScanStationsFound)
+        // One station is stored for each one found; the reply after the last raises the list.
+        if (_dabChannelsFoundProgress < _dabScanStationsFound)
         {
           Dump("RaiseDabStationEvent() ****** Auto station scan number " + _dabChannelsFoundProgress.ToString() + " " + station.StationName + " " + station.FmFrequency + " " + station.ShortStationName + "******");
           Station tmpStation = new Station();

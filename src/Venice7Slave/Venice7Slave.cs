@@ -185,7 +185,7 @@ namespace DABRadio.Venice7Slave
 
         /// <summary>
         /// During station collection, each preview reply adds a copy of _newStation to the list and
-        /// asks for the next service, until the progress counter passes the number of stations
+        /// asks for the next service, until the progress counter reaches the number of stations
         /// found. Then it publishes the whole list once.
         /// </summary>
         private void RaiseDabStationEvent(Station station)
@@ -194,9 +194,9 @@ namespace DABRadio.Venice7Slave
 
             if (_isStationScanning)
             {
-                // The check is <=, so found + 1 previews are stored. The first one comes from
-                // DABStationFirst.
-                if (_dabChannelsFoundProgress <= _dabScanStationsFound)
+                // Found previews are stored, the first from DABStationFirst; the next one raises
+                // the list.
+                if (_dabChannelsFoundProgress < _dabScanStationsFound)
                 {
                     Dump("RaiseDabStationEvent() ****** Auto station scan number " + _dabChannelsFoundProgress.ToString() + " " + station.StationName + " " + station.FmFrequency + " " + station.ShortStationName + "******");
 
@@ -597,6 +597,9 @@ namespace DABRadio.Venice7Slave
                     // Build the send buffer from the queued module command
                     buff[0] = 0xC0;                         // Command Byte is always 0xC0
                     buff[1] = 0x00;                         // Framing, Module # 0
+                    // Send sequence increments and wraps from 191 back to 1, before it is sent, so
+                    // ProcessMessage matches the reply's echoed id with the command at the head.
+                    if (_sequenceId >= 191) _sequenceId = 1; else _sequenceId++;
                     buff[2] = _sequenceId;
                     byte DestBuffIndex = 3;
                     // Data bytes equal to 0xC0 or 0xDB are sent as two-byte escapes, so one data
@@ -632,9 +635,6 @@ namespace DABRadio.Venice7Slave
                     // it on any reply.
                     _serialPort.Write(buff, 0, DestBuffIndex + 1);
                     _timerCommTimeout.Enabled = true;
-
-                    // Send sequence increments and wraps from 191 back to 1
-                    if (_sequenceId >= 191) _sequenceId = 1; else _sequenceId++;
                 }
             }
         }

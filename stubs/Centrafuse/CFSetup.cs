@@ -25,9 +25,10 @@ namespace centrafuse.Plugins
 
     public class CFSetup : Form
     {
-        /// <summary>The host's mixer inputs: none here unless a test sets them.</summary>
-        public static MixerDeviceInput[] RecordDevices = new MixerDeviceInput[0];
-        public static MixerDeviceInput[] PlaybackDevices = new MixerDeviceInput[0];
+        /// <summary>The host's mixer, as on a host with one sound card: a line input to record and a
+        /// playback line. Tests may set their own.</summary>
+        public static MixerDeviceInput[] RecordDevices = { new MixerDeviceInput { MixerDevice = 0, MixerInput = 1, Name = "Line In" } };
+        public static MixerDeviceInput[] PlaybackDevices = { new MixerDeviceInput { MixerDevice = 0, MixerInput = 0, Name = "Speakers" } };
         /// <summary>The page shown last, so a test can read its buttons.</summary>
         public static CFSetup LastShown;
 

@@ -19,6 +19,12 @@ namespace DABRadio.Driver.Tests
         Assert.Equal(RadioBand.FM, rig.Next<RadioBandEventArgs>().Band);
         Assert.Equal("87.50", rig.Next<FmTuneEventArgs>().Frequency);
 
+        rig.Radio.RadioOff();
+        Assert.Equal(RadioState.RadioOff, rig.Next<RadioPowerEventArgs>().Power);
+        Assert.False(rig.Module.PoweredOn);
+
+        rig.Radio.RadioOn();
+        Assert.Equal(RadioState.RadioOn, rig.Next<RadioPowerEventArgs>().Power);
         Assert.True(rig.Module.PoweredOn);
         rig.Radio.Close();
         Assert.False(rig.Module.PoweredOn);
@@ -85,7 +91,7 @@ namespace DABRadio.Driver.Tests
         Assert.Equal(2, progress.Count);
         Assert.Equal("National", progress.Multiplex);
         Assert.Equal(100, rig.Next<DabScanEventArgs>().Percent);
-        var found = rig.Next<DabStationsScannedEventArgs>().StationList.Select(s => s.StationName).Distinct();
+        var found = rig.Next<DabStationsScannedEventArgs>().StationList.Select(s => s.StationName);
         Assert.Equal(new[] { "Radio Two", "Radio Four", "Capital" }, found);
 
         rig.Radio.DABStationFirst();
@@ -144,7 +150,7 @@ namespace DABRadio.Driver.Tests
     }
 
     [Fact]
-    public void AReplyWithABadCrcIsNotTaken()
+    public void AReplyWithABadCrcIsNotTakenAndResetsTheModule()
     {
       using (var rig = new Rig(null).Open())
       {
@@ -154,6 +160,35 @@ namespace DABRadio.Driver.Tests
         Thread.Sleep(1000);
         Assert.Equal(RadioState.RadioOff, rig.Radio.Power);
         Assert.DoesNotContain(rig.Events, e => e is RadioPowerEventArgs);
+        // The reset waits for a new ATR; a pty carries no DTR, so the stand-in sends none.
+        rig.Next<string>(e => e == "not found");
+      }
+    }
+
+    [Fact]
+    public void ATimeoutResendsThenDropsThenClearsTheQueue()
+    {
+      using (var rig = new Rig(RadioBand.FM))
+      {
+        rig.Open().Next<FmTuneEventArgs>(e => e.Frequency == "87.50");
+        rig.Radio.PollInhibit = true;
+        Thread.Sleep(300);
+
+        // The step down is lost twice, sent and resent, then dropped for the step up.
+        rig.Module.Unanswered = 2;
+        rig.Radio.FMTuneDown();
+        rig.Radio.FMTuneUp();
+        rig.Next<FmTuneEventArgs>(e => e.Frequency == "87.60");
+        Assert.Equal(87600, rig.Module.FmKhz);
+
+        // A third loss in a row empties the queue, so a new command goes out at once.
+        rig.Module.Unanswered = 3;
+        rig.Radio.FMTuneUp();
+        rig.Radio.FMTuneUp();
+        Thread.Sleep(3500);
+        Assert.Equal(87600, rig.Module.FmKhz);
+        rig.Radio.FMTuneDown();
+        rig.Next<FmTuneEventArgs>(e => e.Frequency == "87.50");
       }
     }
 

@@ -12,11 +12,16 @@ namespace DABRadio.Driver.Tests
   {
     private static readonly byte[] Tune97300 = { 0x03, 0x00, 0x01, 0x7C, 0x14 };
 
-    /// <summary>A 32-byte reply in the layout both drivers parse: [1] kind, [3] length, [7] system, data from [8].</summary>
+    /// <summary>A 32-byte reply in the layout both drivers parse: [1] kind, [2] sequence id, [3] length, [7] system, data from [8].</summary>
     private static byte[] Reply(byte kind, byte system, params byte[] data)
     {
+      return Answer(0xFF, kind, system, data);
+    }
+
+    private static byte[] Answer(byte seq, byte kind, byte system, params byte[] data)
+    {
       var frame = new byte[32];
-      new byte[] { 0x10, kind, 0xFF, (byte)(4 + data.Length), 0, 0, 0, system }.Concat(data).ToArray().CopyTo(frame, 0);
+      new byte[] { 0x10, kind, seq, (byte)(4 + data.Length), 0, 0, 0, system }.Concat(data).ToArray().CopyTo(frame, 0);
       var crc = Module.Crc(frame);
       frame[30] = (byte)(crc >> 8);
       frame[31] = (byte)crc;
@@ -68,8 +73,9 @@ namespace DABRadio.Driver.Tests
         Assert.True(radio.FMTuneFreq(97300));
         var auto = NextFrame(pty, pending);
         Assert.Equal(new byte[] { 0xC0, 0x00, auto[2], 0x09, 0xEF, 0xC0 }, auto);
-        byte[] tune;
-        do tune = NextFrame(pty, pending); while (tune.Length != 10);
+        // The answer, echoing the frame's sequence id, sends the next command at once.
+        pty.Write(Answer(auto[2], 0x80, 0x0C));
+        var tune = NextFrame(pty, pending);
         Assert.Equal(new byte[] { 0xC0, 0x00, tune[2] }.Concat(Tune97300).Concat(new byte[] { 0xEF, 0xC0 }), tune);
         radio.Close();
       }
