@@ -458,7 +458,7 @@ namespace DABRadio
                                 if (isBufferDabRadioOld)    //changing from buffer to non-buffer
                                 {
                                     CF_clearRecordBuffer(false);
-                                    CF_setMixerMute(_dabRadioLineDev, _dabRadioLine, true, true);
+                                    CF_setMixerMute(_dabRadioLineDev, _dabRadioLine, false, true);
                                     CF_updateBufferStatus(CF_params.pluginName, _isBufferDabRadio);
                                 }
                                 else                        //changing from non-buffer to buffer

@@ -20,11 +20,11 @@ namespace DABRadio.Driver.Tests
         Assert.Equal("87.50", rig.Next<FmTuneEventArgs>().Frequency);
 
         rig.Radio.RadioOff();
-        Assert.Equal(RadioState.RadioOff, rig.Next<RadioPowerEventArgs>().Power);
+        rig.Next<RadioPowerEventArgs>(e => e.Power == RadioState.RadioOff);
         Assert.False(rig.Module.PoweredOn);
 
         rig.Radio.RadioOn();
-        Assert.Equal(RadioState.RadioOn, rig.Next<RadioPowerEventArgs>().Power);
+        rig.Next<RadioPowerEventArgs>(e => e.Power == RadioState.RadioOn);
         Assert.True(rig.Module.PoweredOn);
         rig.Radio.Close();
         Assert.False(rig.Module.PoweredOn);

@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using centrafuse.Plugins;
 using DABRadio;
+using DABRadio.Venice5;
+using Microsoft.Win32;
 
 namespace DABRadio.Tests
 {
@@ -61,6 +66,48 @@ namespace DABRadio.Tests
         public static void Raise(Control control, string method, EventArgs e)
         {
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+        }
+
+        private static object Private(Type type, object target, string field)
+        {
+            return type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        private static void Call(object target, string method, params object[] args)
+        {
+            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+        }
+
+        /// <summary>
+        /// A message of the radio module handed to the plug-in's driver, as its port's receive
+        /// handler hands it on (under Mono the port raises no receive event): [1] kind, [3] length,
+        /// [7] system, data from [8].
+        /// </summary>
+        public static void Reply(this DAB plugin, byte kind, byte system, params byte[] data)
+        {
+            var message = new byte[Math.Max(30, 8 + data.Length)];
+            new byte[] { 0x10, kind, 0xFF, (byte)(4 + data.Length), 0, 0, 0, system }.CopyTo(message, 0);
+            data.CopyTo(message, 8);
+            Call(Private(typeof(DAB), plugin, "_dabRadio"), "ProcessMessage", message);
+        }
+
+        /// <summary>The command the plug-in last gave its driver for the module: system, command, data.</summary>
+        public static byte[] Asked(this DAB plugin)
+        {
+            var queue = (Queue<ModuleCommand>)Private(typeof(Venice5Slave), Private(typeof(DAB), plugin, "_dabRadio"), "_queue");
+            var last = queue.Last();
+            return new[] { last.System, last.Command }.Concat(last.Data).ToArray();
+        }
+
+        /// <summary>The system's suspend or resume, as the plug-in's handler of it gets it.</summary>
+        public static void PowerMode(this DAB plugin, PowerModes mode)
+        {
+            Call(plugin, "SystemEventsPowerModeChanged", null, new PowerModeChangedEventArgs(mode));
+        }
+
+        public static byte[] Text(string text, int length)
+        {
+            return Encoding.ASCII.GetBytes(text.PadRight(length));
         }
 
         /// <summary>Runs the message loop until the condition holds or the time is up.</summary>
