@@ -78,22 +78,42 @@ namespace DABRadio.Tests
         public void SettingsSaveTheChosenPortAndRecordLine()
         {
             var plugin = Host.Start();
-            CFSetup.RecordDevices = new[] { new MixerDeviceInput { MixerDevice = 2, MixerInput = 5, Name = "Line In" } };
 
             HostDialog.Queue(DialogResult.OK, null, CFSetupButton.Four, CFSetupButton.Two);
             HostDialog.Queue(DialogResult.OK, "3");
-            HostDialog.Queue(DialogResult.OK, "2|5");
+            HostDialog.Queue(DialogResult.OK, "0|1");
             Assert.Equal(DialogResult.OK, plugin.CF_pluginShowSetup());
             Assert.Equal("3", Host.Config("COMPORT"));
             Assert.Equal("COM3", CFSetup.LastShown.ButtonValue[CFSetupButton.Four]);
-            Assert.Equal("2|5", Host.Config("LINEIN"));
+            Assert.Equal("0|1", Host.Config("LINEIN"));
             Assert.Equal("Line In", CFSetup.LastShown.ButtonValue[CFSetupButton.Two]);
-            Assert.Equal("5", plugin.CF_params.recordLine);
+            Assert.Equal("1", plugin.CF_params.recordLine);
 
             HostDialog.Queue(DialogResult.OK, null, CFSetupButton.Four);
             HostDialog.Queue(DialogResult.OK, "-1");
             plugin.CF_pluginShowSetup();
             Assert.Equal("None", CFSetup.LastShown.ButtonValue[CFSetupButton.Four]);
+        }
+
+        [Fact]
+        public void SettingsPortChangeRestartsARunningRadioOnTheNewPort()
+        {
+            var plugin = Host.Start();
+            PowerOn(plugin, FmOn);
+
+            // The radio answers the power off while the plug-in waits for it.
+            var off = System.Threading.Tasks.Task.Run(() =>
+            {
+                System.Threading.Thread.Sleep(500);
+                plugin.Reply(0x80, 0x02);
+            });
+            HostDialog.Queue(DialogResult.OK, null, CFSetupButton.Four);
+            HostDialog.Queue(DialogResult.OK, "7");
+            plugin.CF_pluginShowSetup();
+            off.Wait();
+
+            Assert.Equal("7", Host.Config("COMPORT"));
+            Assert.True(Host.Until(() => plugin.CF_pluginCMLData(CF_CMLTextItems.ALL) == "RADIO NOT FOUND", 10));
         }
 
         [Fact]
