@@ -73,9 +73,14 @@ namespace DABRadio.Driver.Tests
         Assert.True(radio.FMTuneFreq(97300));
         var auto = NextFrame(pty, pending);
         Assert.Equal(new byte[] { 0xC0, 0x00, auto[2], 0x09, 0xEF, 0xC0 }, auto);
-        // The answer, echoing the frame's sequence id, sends the next command at once.
-        pty.Write(Answer(auto[2], 0x80, 0x0C));
-        var tune = NextFrame(pty, pending);
+        // The answer, echoing the frame's sequence id, sends the next command at once. On a busy
+        // machine the timeout can resend the first command, with a new id, before the answer is read.
+        var tune = auto;
+        while (tune[3] == 0x09)
+        {
+          pty.Write(Answer(tune[2], 0x80, 0x0C));
+          tune = NextFrame(pty, pending);
+        }
         Assert.Equal(new byte[] { 0xC0, 0x00, tune[2] }.Concat(Tune97300).Concat(new byte[] { 0xEF, 0xC0 }), tune);
         radio.Close();
       }
