@@ -237,12 +237,12 @@ namespace DABRadio
                     DabRadioPowerDown();
                 }
                 
-                // In direct mode the line is left unmuted when the plugin closes. In buffered mode
-                // the host handles audio.
+                // In direct mode the line is muted when the plugin closes. In buffered mode the
+                // host handles audio.
                 if(!_isBufferDabRadio && _dabRadioLineDev!="")
                 {
                     WriteLog("CF_pluginClose():  Calling CF_setMixerMute(true)");
-                    CF_setMixerMute(_dabRadioLineDev, _dabRadioLine, false,true);
+                    CF_setMixerMute(_dabRadioLineDev, _dabRadioLine, true,true);
                 }
                 
                 

@@ -393,14 +393,13 @@ namespace DABRadio.Tests
         }
 
         [Fact]
-        public void CloseInDirectModeLeavesThePlaybackLineUnmuted()
+        public void CloseInDirectModeMutesThePlaybackLine()
         {
             var plugin = Host.Start(folder => Host.WriteConfig(folder, "<BUFFERDABRADIO>False</BUFFERDABRADIO><ISDABPLAYING>True</ISDABPLAYING><PBLINEIN>1|4</PBLINEIN><COMPORT>-1</COMPORT>"));
 
-            plugin.CF_pluginPause();
-            Assert.Equal(new[] { "1|4" }, plugin.MutedLines);
-            plugin.CF_pluginClose();
             Assert.Empty(plugin.MutedLines);
+            plugin.CF_pluginClose();
+            Assert.Equal(new[] { "1|4" }, plugin.MutedLines);
         }
 
         [Fact]
