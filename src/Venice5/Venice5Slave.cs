@@ -346,12 +346,12 @@ namespace DABRadio.Venice5
           txData[31] = (byte)(myCrc & 0xFF);
 
           _serialPort.Write(txData, 0, 32);
-          // Continuation frames carry data from byte 1 onward, so each holds more than the first
-          // frame; the counters are advanced by 19 first and then by 25 per continuation frame.
+          // The first frame carried 25 data bytes; each continuation frame carries the next 25
+          // from byte 1 onward.
           if (dataLen > 25)
           {
-            dataLen -= 19;
-            dataIndex += 19;
+            dataLen -= 25;
+            dataIndex += 25;
             byte nextMsgType = 0;
             // firstMsgType is only ever 0 or 1 here, so only the case 1 branch can be taken; a
             // continuation frame then carries type 3.
