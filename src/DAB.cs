@@ -771,13 +771,13 @@ namespace DABRadio
                 {
                     WriteLog("LoadFavourites() Persistence - deserialize");
                     var ser = new System.Xml.Serialization.XmlSerializer(typeof(Station));
-                    System.IO.Stream reader = new System.IO.FileStream(CFTools.AppDataPath + "\\Plugins\\DAB\\Persistence.xml", System.IO.FileMode.Open);
-                    var s = (Station)ser.Deserialize(reader);
+                    Station s;
+                    using (System.IO.Stream reader = new System.IO.FileStream(CFTools.AppDataPath + "\\Plugins\\DAB\\Persistence.xml", System.IO.FileMode.Open))
+                        s = (Station)ser.Deserialize(reader);
                     // The loaded station is cloned into _currentStation, which
                     // RadioInitializedEvent uses for the power-on band and the power event uses
                     // for retuning.
                     _currentStation = s.Clone();
-                    reader.Close();
                     WriteLog("   Current station from persistence is "+_currentStation.StationName);
                     
                 }
@@ -802,9 +802,8 @@ namespace DABRadio
                 {
                     WriteLog("LoadFavourites() favourites - deserialize");
                     var ser = new System.Xml.Serialization.XmlSerializer(typeof(List<Station>));
-                    System.IO.Stream reader = new System.IO.FileStream(CFTools.AppDataPath + "\\Plugins\\DAB\\favourites.xml", System.IO.FileMode.Open);
-                    favs = (List<Station>)ser.Deserialize(reader);
-                    reader.Close();                    
+                    using (System.IO.Stream reader = new System.IO.FileStream(CFTools.AppDataPath + "\\Plugins\\DAB\\favourites.xml", System.IO.FileMode.Open))
+                        favs = (List<Station>)ser.Deserialize(reader);
                 }
                 catch (Exception ex)
                 {
@@ -1065,10 +1064,11 @@ namespace DABRadio
                     resultText = resultText.Replace("*", ".");
                     resultText = resultText.Replace("#", ".");
                     _stationFreq = resultText;
-                    // The value is in MHz and scaled to kHz. 97.3 becomes 97300, and
-                    // Convert.ToInt32 rounds, so the float error from 97.3*1000 does not drop it
-                    // to 97299. Empty or non-numeric input throws and is caught below.
-                    var freq = Convert.ToDouble(resultText);
+                    // The value is in MHz, read with its point whatever the locale, and scaled to
+                    // kHz. 97.3 becomes 97300, and Convert.ToInt32 rounds, so the float error from
+                    // 97.3*1000 does not drop it to 97299. Empty or non-numeric input throws and is
+                    // caught below.
+                    var freq = Convert.ToDouble(resultText, System.Globalization.CultureInfo.InvariantCulture);
                     freq *= 1000;
                     var iFreq = Convert.ToInt32(freq);
                     WriteLog("TUNE_Click: resulttext= " + resultText + " iFreq KHz= " + iFreq);

@@ -185,8 +185,12 @@ namespace DABRadio.Tests
             Assert.Equal("FM", plugin.Skin("LBLTEXT").Text);
             Assert.Equal("Tune", plugin.Skin("Tune").Text);
 
+            // On a system whose locale writes a comma for the decimal point too.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             HostDialog.Queue(DialogResult.OK, "97*3");
-            plugin.Skin("Tune").Press();
+            try { plugin.Skin("Tune").Press(); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(new byte[] { 0x0C, 0x03 }.Concat(Mhz97Point3), plugin.Asked());
             Assert.True(plugin.RecordBufferRunning);
 
