@@ -757,13 +757,12 @@ namespace DABRadio.Venice5
                       //bit 5 : UTC / local
                       //bit 4 - 0 : LTO*n / 2
 
-                      if (BitConverter.IsLittleEndian)
+                      if (!BitConverter.IsLittleEndian)
                         Array.Reverse(data, 4, 2);
-                      // Year is sent low byte first at offset 4; after the swap ToInt16 reads it
-                      // right on a little-endian host. For the sample 0B-2C-06-06-03-DE-07 the
-                      // year bytes DE 07 give 2014, and the other bytes give 11:44 on 6 March.
+                      // Year is sent low byte first at offset 4, as ToInt16 reads it on a
+                      // little-endian host, so only a big-endian host swaps it: DE 07 gives 2014.
                       Int16 year = BitConverter.ToInt16(data, 4);
-                      DateTime tmp = new DateTime(BitConverter.ToInt16(data, 4), data[3], data[2], data[1], data[0], 0);
+                      DateTime tmp = new DateTime(BitConverter.ToInt16(data, 4), data[3], data[2], data[0], data[1], 0);
                       _dateTime = tmp.ToString();
                       Dump("DateTime=" + _dateTime);
                       // example: Data(050): {0B-2C-06-06-03-DE-07}
@@ -853,8 +852,8 @@ namespace DABRadio.Venice5
               break;
 
             case 0x82:
-              // message[0] is the frame type byte here, not a payload byte.
-              if (message[0] == 0x0A)
+              // message[10] (data[2]) is the text length; a blank update carries 0.
+              if (message[10] == 0)
               {
                 Dump("PM_TextUpdate - Radio text update ignored - blank.");
                 return;
@@ -959,13 +958,16 @@ namespace DABRadio.Venice5
         // If the sequence ID returned by the radio doesn't match the sequence ID of the command
         // the module was sent then ignore the response, e.g. a RsqStatus message may have been
         // lost due to RX poller collision with a module response.
-        if (txSequenceId == _sequenceId)
+        lock (_queueLock)
         {
-          if (_queue.Count > 0)
-            _queue.Dequeue();
+          if (txSequenceId == _sequenceId)
+          {
+            if (_queue.Count > 0)
+              _queue.Dequeue();
 
-          if (_queue.Count > 0)
-            SendQueuedItemToModule();
+            if (_queue.Count > 0)
+              SendQueuedItemToModule();
+          }
         }
       }
     }
@@ -1067,9 +1069,9 @@ namespace DABRadio.Venice5
 
         if (_serialPort != null)
         {
-          // Waits until incoming bytes are read by the receive handler; the loop does not end
-          // while the module keeps sending.
-          while (_serialPort.BytesToRead > 0)
+          // Waits until the receive handler has read the whole frames that came in; a partial
+          // frame is left, as the handler leaves it.
+          while (_serialPort.BytesToRead >= 32)
           {
             Thread.Sleep(100);
           }
@@ -1732,22 +1734,25 @@ namespace DABRadio.Venice5
 
       // First timeout resends the same command; the second drops it and moves on; after that the
       // queue is emptied. The count resets on any received reply.
-      if (_errorCount < 2)
+      lock (_queueLock)
       {
-        if (_queue.Count > 0)
-          SendQueuedItemToModule();
-      }
-      else if (_errorCount == 2)
-      {
-        if (_queue.Count > 0)
-          _queue.Dequeue();
+        if (_errorCount < 2)
+        {
+          if (_queue.Count > 0)
+            SendQueuedItemToModule();
+        }
+        else if (_errorCount == 2)
+        {
+          if (_queue.Count > 0)
+            _queue.Dequeue();
 
-        if (_queue.Count > 0)
-          SendQueuedItemToModule();
-      }
-      else
-      {
-        _queue.Clear();
+          if (_queue.Count > 0)
+            SendQueuedItemToModule();
+        }
+        else
+        {
+          _queue.Clear();
+        }
       }
     }
 

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using DABRadio.Venice5;
 using Venice5Module;
 using Xunit;
@@ -124,6 +127,22 @@ namespace DABRadio.Driver.Tests
         Assert.Equal("Hits all day", rig.Next<RadioTextEventArgs>().Text);
         Assert.Equal("64Kbps", rig.Next<RadioStatusEventArgs>(e => e.bitrate != "").bitrate);
 
+        // The module's date and time, as the driver's debug output gives it.
+        var lines = new Lines();
+        Trace.Listeners.Add(lines);
+        try
+        {
+          rig.Radio.IsDebugging = true;
+          rig.Radio.DABInfo(1);
+          var date = DateTime.Parse(lines.Next("Venice5-DirectDebug->DateTime="));
+          Assert.InRange(DateTime.Now - date, TimeSpan.Zero, TimeSpan.FromMinutes(2));
+        }
+        finally
+        {
+          rig.Radio.IsDebugging = false;
+          Trace.Listeners.Remove(lines);
+        }
+
         rig.Radio.RadioFM();
         rig.Next<RadioBandEventArgs>(e => e.Band == RadioBand.FM);
         var radioFour = new Station { Band = RadioBand.DAB, RawDabTuningInfo = rig.Module.Ensembles[0].Services[1].Tuning };
@@ -147,6 +166,20 @@ namespace DABRadio.Driver.Tests
       radio.RadioNotFoundEvent += (s, e) => notFound.Set();
       Assert.Equal(-1, radio.Open("/dev/no-such-radio"));
       Assert.True(notFound.Wait(TimeSpan.FromSeconds(8)));
+    }
+
+    [Theory]
+    [InlineData(5)]
+    public void CloseReturnsWhileAPartialFrameWaits(int venice)
+    {
+      using (var pty = new Pty())
+      {
+        IDabRadio radio = venice == 5 ? (IDabRadio)new Venice5Slave() : new DABRadio.Venice7Slave.Venice7Slave();
+        radio.Open(pty.PortName);
+        pty.Write(new byte[10]);
+        Thread.Sleep(300);
+        Assert.True(Task.Run(() => radio.Close()).Wait(TimeSpan.FromSeconds(8)));
+      }
     }
 
     [Fact]
@@ -189,6 +222,25 @@ namespace DABRadio.Driver.Tests
         Assert.Equal(87600, rig.Module.FmKhz);
         rig.Radio.FMTuneDown();
         rig.Next<FmTuneEventArgs>(e => e.Frequency == "87.50");
+      }
+    }
+
+    /// <summary>The driver's debug lines, as a listener of the process's trace output gets them.</summary>
+    private sealed class Lines : TraceListener
+    {
+      private readonly BlockingCollection<string> _taken = new BlockingCollection<string>();
+
+      public override void Write(string message) { }
+
+      public override void WriteLine(string message) { _taken.Add(message); }
+
+      /// <summary>What follows the prefix in the next line that starts with it; fails after 8 s.</summary>
+      public string Next(string prefix)
+      {
+        string line;
+        while (_taken.TryTake(out line, 8000))
+          if (line.StartsWith(prefix)) return line.Substring(prefix.Length);
+        throw new TimeoutException(prefix);
       }
     }
 
