@@ -1110,7 +1110,7 @@ namespace DABRadio.Venice7Slave
                     case 0x82:
                         // We should get an exception from firmware telling us when their string is empty..
                         // But it does happen, so we ignore it...
-                        if (message[0] == 0x0a)                   // True when text update is blank
+                        if (message[10] == 0)                     // True when text update is blank: data[2], the length, is 0
                         {
                             Dump("PM_TextUpdate - Radio text update ignored - blank.");
                             return;
@@ -1227,12 +1227,15 @@ namespace DABRadio.Venice7Slave
                 CheckForChange();
 
                 // Send the next message in the queue if no new message available
-                if (sequenceId == _sequenceId)
+                // Dequeue and resend happen under _queueLock, as this runs on the serial receive
+                // thread while public methods may enqueue from other threads.
+                lock (_queueLock)
                 {
-                    // Dequeue and resend happen outside _queueLock here. This runs on the serial
-                    // receive thread while public methods may enqueue from other threads.
-                    if (_queue.Count > 0) _queue.Dequeue();
-                    if (_queue.Count > 0) SendQueuedItemToModule();
+                    if (sequenceId == _sequenceId)
+                    {
+                        if (_queue.Count > 0) _queue.Dequeue();
+                        if (_queue.Count > 0) SendQueuedItemToModule();
+                    }
                 }
             }
         }
@@ -1272,20 +1275,23 @@ namespace DABRadio.Venice7Slave
             // Resend once, then drop the command, then clear the queue
             _errorCount++;
 
-            if (_errorCount < 2)
+            lock (_queueLock)
             {
-                if (_queue.Count > 0) SendQueuedItemToModule();
-            }
-            else
-            {
-                if (_errorCount == 2)
+                if (_errorCount < 2)
                 {
-                    if (_queue.Count > 0) _queue.Dequeue();
                     if (_queue.Count > 0) SendQueuedItemToModule();
                 }
                 else
                 {
-                    _queue.Clear();
+                    if (_errorCount == 2)
+                    {
+                        if (_queue.Count > 0) _queue.Dequeue();
+                        if (_queue.Count > 0) SendQueuedItemToModule();
+                    }
+                    else
+                    {
+                        _queue.Clear();
+                    }
                 }
             }
         }
@@ -1410,9 +1416,9 @@ namespace DABRadio.Venice7Slave
 
                 if (_serialPort != null)
                 {
-                    // This blocks until the receive buffer drains. If the module keeps sending, it
-                    // never returns.
-                    while (_serialPort.BytesToRead != 0)
+                    // This blocks until the receive handler has read the whole packets that came in;
+                    // a partial packet under 32 bytes is left, as the handler leaves it.
+                    while (_serialPort.BytesToRead >= 32)
                     {
                         System.Threading.Thread.Sleep(100);
                     }

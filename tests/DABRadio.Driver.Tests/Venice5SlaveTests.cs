@@ -170,6 +170,7 @@ namespace DABRadio.Driver.Tests
 
     [Theory]
     [InlineData(5)]
+    [InlineData(7)]
     public void CloseReturnsWhileAPartialFrameWaits(int venice)
     {
       using (var pty = new Pty())
