@@ -434,29 +434,29 @@ namespace DABRadio.Venice5
           // Continue reading until an entire message has been constructed.
           switch (message[0])
           {
-            case (byte)0x10:
-            case (byte)0x20:
+            case 0x10:
+            case 0x20:
               ProcessMessage(message);
               // Any partial multi-frame message is thrown away when a single frame arrives, so an
               // interrupted sequence cannot merge with the next one.
               _message.Clear();
               break;
-            case (byte)0x11:
-            case (byte)0x21:
+            case 0x11:
+            case 0x21:
               // The first frame keeps its type byte, so the reassembled message keeps the same
               // header layout as a single frame.
               _message.AddRange(message);
               break;
-            case (byte)0x12:
-            case (byte)0x22:
+            case 0x12:
+            case 0x22:
               // Continuation and last frames drop their type byte, giving 29 data bytes each that
               // join straight onto the previous frame.
               Array.Copy(message, 1, message, 0, message.Length - 1);
               Array.Resize(ref message, message.Length - 1);
               _message.AddRange(message);
               break;
-            case (byte)0x13:
-            case (byte)0x23:
+            case 0x13:
+            case 0x23:
               Array.Copy(message, 1, message, 0, message.Length - 1);
               Array.Resize(ref message, message.Length - 1);
               _message.AddRange(message);
@@ -572,7 +572,7 @@ namespace DABRadio.Venice5
         
         if (responseCode==0)
         {
-          switch ((int)ackSequenceId)
+          switch (ackSequenceId)
           {
             case 0x8A: // ATR 8080->138
               Dump("PM_RadioATRUpdate - ATR received");
@@ -762,7 +762,7 @@ namespace DABRadio.Venice5
                       // Year is sent low byte first at offset 4, as ToInt16 reads it on a
                       // little-endian host, so only a big-endian host swaps it: DE 07 gives 2014.
                       Int16 year = BitConverter.ToInt16(data, 4);
-                      DateTime tmp = new DateTime(BitConverter.ToInt16(data, 4), data[3], data[2], data[0], data[1], 0);
+                      DateTime tmp = new DateTime(year, data[3], data[2], data[0], data[1], 0);
                       _dateTime = tmp.ToString();
                       Dump("DateTime=" + _dateTime);
                       // example: Data(050): {0B-2C-06-06-03-DE-07}
@@ -809,7 +809,7 @@ namespace DABRadio.Venice5
                       int iSignalStrength = (data[6] * 256) + data[7];
                       if (iSignalStrength > 1535)
                         iSignalStrength = 1535;
-                      _station.SignalQuality = (int)iSignalStrength * 100 / 1535;
+                      _station.SignalQuality = iSignalStrength * 100 / 1535;
                       break;
                   }
                   break;
@@ -1136,11 +1136,7 @@ namespace DABRadio.Venice5
         switch (_band)
         {
           case RadioBand.FM:
-            var ms = ModuleSystems.Power;
-            var mc = ModuleCommands.FMOn;
-            var data = new byte[] { 0x01 };
-
-            SendCommandToModule(ms, mc, data);
+            SendCommandToModule(ModuleSystems.Power, ModuleCommands.FMOn, 0x01);
             break;
           case RadioBand.DAB:
             SendCommandToModule(ModuleSystems.Power, ModuleCommands.DABOn);
@@ -1187,22 +1183,14 @@ namespace DABRadio.Venice5
     {
       if (_power == RadioState.RadioOn && Band == RadioBand.DAB && !_isScanning)
       {
-        var ms = ModuleSystems.DABStation;
-        var mc = ModuleCommands.DABScrollDown;
-        var data = new byte[] { 0x00 };
-
-        SendCommandToModule(ms, mc, data);
+        SendCommandToModule(ModuleSystems.DABStation, ModuleCommands.DABScrollDown, 0x00);
       }
     }
     public void DABStationUp()
     {
       if (_power == RadioState.RadioOn && Band == RadioBand.DAB && !_isScanning)
       {
-        var ms = ModuleSystems.DABStation;
-        var mc = ModuleCommands.DABScrollUp;
-        var data = new byte[] { 0x00 };
-
-        SendCommandToModule(ms, mc, data);
+        SendCommandToModule(ModuleSystems.DABStation, ModuleCommands.DABScrollUp, 0x00);
       }
     }
     public void DABStationFirst()
@@ -1245,7 +1233,6 @@ namespace DABRadio.Venice5
         if (_newStation.IsValid)
         {
           string b;
-          b = "";
           if (_newStation.Band == RadioBand.FM)
             b = "<FM>";
           else
@@ -1280,7 +1267,6 @@ namespace DABRadio.Venice5
 
       //    ******************* WARNING DON'T use tuneDirect, not complete yet !
       string band;
-      band = "";
       if (station.Band == RadioBand.FM)
         band = "<FM>";
       else
@@ -1290,7 +1276,6 @@ namespace DABRadio.Venice5
 
 
       string bName;
-      bName = "";
       if (Band == RadioBand.FM)
         bName = "FM";
       else
@@ -1371,11 +1356,7 @@ namespace DABRadio.Venice5
       {
         Dump("RadioFM()");
         CmdRadioOff(true);
-        var ms = ModuleSystems.Power;
-        var mc = ModuleCommands.FMOn;
-        var data = new byte[] { 0x01 };
-
-        SendCommandToModule(ms, mc, data);
+        SendCommandToModule(ModuleSystems.Power, ModuleCommands.FMOn, 0x01);
       }
     }
 
@@ -1426,12 +1407,7 @@ namespace DABRadio.Venice5
       if (_power == RadioState.RadioOn && Band == RadioBand.FM && _isScanning)
       {
         SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMAuto);
-
-        var ms = ModuleSystems.FMTuner;
-        var mc = ModuleCommands.FMTuneUp;
-        var data = new byte[] { 0x00 };
-
-        SendCommandToModule(ms, mc, data);
+        SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMTuneUp, 0x00);
         Dump("FMScanStop()");
       }
     }
@@ -1446,22 +1422,20 @@ namespace DABRadio.Venice5
 
       if (_power == RadioState.RadioOn && Band == RadioBand.FM)
       {
-        int iTemp;
         byte[] b;
 
-        iTemp = frequency; // ( this value is good )
-        if (iTemp > 108000)
+        if (frequency > 108000)
         {
           Dump("   ERROR: Frequency too high: " + frequency.ToString());
           return false;
         }
-        if (iTemp < 87500)
+        if (frequency < 87500)
         {
           Dump("   ERROR: Frequency too low: " + frequency.ToString());
           return false;
         }
 
-        b = BitConverter.GetBytes(iTemp);
+        b = BitConverter.GetBytes(frequency);
         if (BitConverter.IsLittleEndian)
           Array.Reverse(b);
 
@@ -1482,10 +1456,8 @@ namespace DABRadio.Venice5
         // Freq divisible by 100 selects step code 2, otherwise code 1.
         if (CurrentStation.Freq / 100m % 1 == 0)
           data = 0x02;
-        var ms = ModuleSystems.FMTuner;
-        var mc = ModuleCommands.FMTuneUp;
 
-        SendCommandToModule(ms, mc, data);
+        SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMTuneUp, data);
         Dump("FMTuneUp()");
       }
     }
@@ -1498,10 +1470,8 @@ namespace DABRadio.Venice5
         byte data = 0x01;
         if (CurrentStation.Freq / 100m % 1 == 0)
           data = 0x02;
-        var ms = ModuleSystems.FMTuner;
-        var mc = ModuleCommands.FMTuneDown;
 
-        SendCommandToModule(ms, mc, data);
+        SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMTuneDown, data);
       }
     }
     #endregion
@@ -1575,9 +1545,7 @@ namespace DABRadio.Venice5
         if (_dabChannelsFoundProgress < _dabScanStationsFound)
         {
           Dump("RaiseDabStationEvent() ****** Auto station scan number " + _dabChannelsFoundProgress.ToString() + " " + station.StationName + " " + station.FmFrequency + " " + station.ShortStationName + "******");
-          Station tmpStation = new Station();
-          tmpStation = _newStation.Clone();
-          _stationList.Add(tmpStation);
+          _stationList.Add(_newStation.Clone());
           Dump(_newStation.StationName);
 
           DABStationUp();
@@ -1758,9 +1726,7 @@ namespace DABRadio.Venice5
 
     public void TestCommand( decimal cmd)
     {
-      var ms = ModuleSystems.FMTuner;
-      var mc = (ModuleCommands)(byte)cmd;
-      SendCommandToModule(ms, mc);
+      SendCommandToModule(ModuleSystems.FMTuner, (ModuleCommands)(byte)cmd);
     }
 
     #endregion

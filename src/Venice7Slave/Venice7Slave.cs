@@ -200,10 +200,8 @@ namespace DABRadio.Venice7Slave
                 {
                     Dump("RaiseDabStationEvent() ****** Auto station scan number " + _dabChannelsFoundProgress.ToString() + " " + station.StationName + " " + station.FmFrequency + " " + station.ShortStationName + "******");
 
-                    Station stationX = new Station();
                     // A clone is stored because _newStation is reused for every preview reply.
-                    stationX = _newStation.Clone();
-                    _stationList.Add(stationX);
+                    _stationList.Add(_newStation.Clone());
                     Dump(_newStation.StationName);
                     DABStationUp();
                     _dabChannelsFoundProgress++;
@@ -421,9 +419,9 @@ namespace DABRadio.Venice7Slave
         {
             UInt16 ChkSum = 0xFFFF;
 
-            for (int TableIndex = 0; TableIndex < 30; TableIndex++)
+            for (int ByteIndex = 0; ByteIndex < 30; ByteIndex++)
             {
-                UInt16 UpperByte = Buffer[TableIndex];
+                UInt16 UpperByte = Buffer[ByteIndex];
                 ChkSum ^= (UInt16)(UpperByte << 8);
 
                 for (int BitIndex = 0; BitIndex <= 7; BitIndex++)
@@ -589,10 +587,10 @@ namespace DABRadio.Venice7Slave
                 {
                     byte[] buff = new byte[256];
 
-                    ModuleCommand ModuleCommand = (ModuleCommand)_queue.Peek();
+                    ModuleCommand moduleCommand = _queue.Peek();
 
                     // The command byte goes first, then the data.
-                    int LengthBufferToSend = 1 + ModuleCommand.Data.Length;
+                    int LengthBufferToSend = 1 + moduleCommand.Data.Length;
 
                     // Build the send buffer from the queued module command
                     buff[0] = 0xC0;                         // Command Byte is always 0xC0
@@ -606,7 +604,7 @@ namespace DABRadio.Venice7Slave
                     // byte can take two bytes of the 256-byte buffer.
                     for (int i = 0; i < LengthBufferToSend; i++)
                     {
-                        byte txByte = (i == 0) ? ModuleCommand.Command : ModuleCommand.Data[i - 1];
+                        byte txByte = (i == 0) ? moduleCommand.Command : moduleCommand.Data[i - 1];
                         switch (txByte)
                         {
                             case 0xC0:                              // SLIP packet in data, replace with Radio escape code
@@ -1074,9 +1072,9 @@ namespace DABRadio.Venice7Slave
                             // Scan progress comes from a 16-bit big-endian counter, offset by
                             // 10933 and scaled by 4017 counts per 100%. For example, a raw value
                             // of 12941 gives (12941 - 10933) * 100 / 4017 = 49%.
-                            int pct1 = data[2] * 0x100 + data[3];
-                            pct1 -= 10933;
-                            int pct2 = pct1 * 100 / 4017;
+                            int counter = data[2] * 0x100 + data[3];
+                            counter -= 10933;
+                            int progress = counter * 100 / 4017;
                             // data[7] is added on every scan update, so _dabScanStationsFound is a
                             // running total. It is a byte and wraps above 255.
                             _dabScanStationsFound += data[7];        // SEQUENCE_STATIONS_COUNT
@@ -1090,7 +1088,7 @@ namespace DABRadio.Venice7Slave
                                 _newStation.Multiplex = ArrayToString(data, 9, 16).Trim();
                             }
 
-                            RaiseDabScanEvent(pct2, _dabScanStationsFound, _newStation.Multiplex);
+                            RaiseDabScanEvent(progress, _dabScanStationsFound, _newStation.Multiplex);
 
                             _dabTransponders++;
 
@@ -1583,8 +1581,7 @@ namespace DABRadio.Venice7Slave
 
             if (_newStation.IsValid)
             {
-                string s = "";
-                s = _newStation.Band == RadioBand.FM ? "<FM>" : "<DAB>";
+                string s = _newStation.Band == RadioBand.FM ? "<FM>" : "<DAB>";
 
                 Dump("   RadioTune(): " + _newStation.StationName + " " + s + " FM Freq= " + _newStation.FmFrequency
                                     + " DAB RTI= "
@@ -1628,10 +1625,7 @@ namespace DABRadio.Venice7Slave
                 return;
             }
 
-            string s;
-
-            s = "";
-            s = station.Band == RadioBand.FM ? "<FM>" : "<DAB>";
+            string s = station.Band == RadioBand.FM ? "<FM>" : "<DAB>";
             Dump("   RadioTune(): " + station.StationName + " " + s + " FM Freq= " + station.FmFrequency
                                     + " DAB RTI= "
                                     + station.RawDabTuningInfo[0].ToString("X2")
@@ -1648,7 +1642,6 @@ namespace DABRadio.Venice7Slave
                                     + station.RawDabTuningInfo[11].ToString("X2")
                         );
                 
-            s = "";
             s = Band == RadioBand.FM ? "FM" : "DAB";
             if (_power == RadioState.RadioOn && _isScanning == false)
             {
@@ -1799,13 +1792,12 @@ namespace DABRadio.Venice7Slave
             // frequency was sent.
             if (_power != RadioState.RadioOn || Band != RadioBand.FM) return true;
 
-            int step = frequency;
             // Frequency is in kHz, from 87500 to 108000 inclusive. It is sent as a 4-byte
             // big-endian int.
-            if (step > 108000) { Dump("   ERROR: Frequency too high: " + frequency); return false; }
-            if (step < 87500) { Dump("   ERROR: Frequency too low: " + frequency); return false; }
+            if (frequency > 108000) { Dump("   ERROR: Frequency too high: " + frequency); return false; }
+            if (frequency < 87500) { Dump("   ERROR: Frequency too low: " + frequency); return false; }
 
-            byte[] data = BitConverter.GetBytes(step);
+            byte[] data = BitConverter.GetBytes(frequency);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(data);
 
@@ -1828,12 +1820,12 @@ namespace DABRadio.Venice7Slave
         public void FMTuneUp()
         {
             if (_power != RadioState.RadioOn || Band != RadioBand.FM) return;
-            byte freq = 1;
+            byte step = 1;
 
             // On a whole-100 kHz frequency the step argument is 2, otherwise 1.
-            if ((CurrentStation.Freq / 100.0 % 1)== 0) freq = 2;
+            if ((CurrentStation.Freq / 100.0 % 1)== 0) step = 2;
 
-            SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMTuner_Tune, new byte[] { freq });
+            SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMTuner_Tune, new byte[] { step });
             Dump("FMTuneUp()");
         }
 
@@ -1844,11 +1836,11 @@ namespace DABRadio.Venice7Slave
         {
             Dump("FMTuneDown()");
             if (_power != RadioState.RadioOn || Band != RadioBand.FM) return;
-            byte freq = 1;
+            byte step = 1;
 
-            if ((CurrentStation.Freq / 100.0 % 1)== 0) freq = 2;
+            if ((CurrentStation.Freq / 100.0 % 1)== 0) step = 2;
 
-            SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMTuner_TuneDown, new byte[] { freq });
+            SendCommandToModule(ModuleSystems.FMTuner, ModuleCommands.FMTuner_TuneDown, new byte[] { step });
         }
 
         #endregion Public Methods
