@@ -8,7 +8,6 @@ namespace DABRadio
 
         public DabStationEventArgs(Station station)
         {
-            _station=new Station();
             // Stores a clone, so later changes to the caller's station do not reach handlers.
             _station = station.Clone();
         }

@@ -127,30 +127,30 @@ namespace DABRadio
     /// </summary>
     public class DabTuneEventArgs : EventArgs
     {
-        private Station s;
+        private Station _station;
         /// <summary>
         /// Initializes a new instance of the <see cref="DabTuneEventArgs"/> class.
         /// </summary>
-        /// <param name="stationnane">Name of the Station tuned to.</param>
+        /// <param name="stationName">Name of the Station tuned to.</param>
         /// <param name="multiplex">This stations Multiplex.</param>
         /// <param name="frequency">This stations frequency.</param>
         /// <param name="genre">String containg the stations programme type.</param>
         /// <param name="tuning">The tuning status of this station.</param>
         /// <param name="rawTuningInfo">The raw DAB tuning info for this station.</param>
-        public DabTuneEventArgs(String stationnane, String multiplex, String frequency, string genre, TuningStatus tuning, byte[] rawTuningInfo)
+        public DabTuneEventArgs(String stationName, String multiplex, String frequency, string genre, TuningStatus tuning, byte[] rawTuningInfo)
         {
             // The values are held in a Station and the properties below read through it. The
             // frequency is kept in its FmFrequency field.
-            s = new Station();
-            s.StationName = stationnane;
-            s.Multiplex = multiplex;
-            s.FmFrequency = frequency;
-            s.Genre = genre;
-            s.Tuning = tuning;
+            _station = new Station();
+            _station.StationName = stationName;
+            _station.Multiplex = multiplex;
+            _station.FmFrequency = frequency;
+            _station.Genre = genre;
+            _station.Tuning = tuning;
             // The tuning bytes are copied into the event's own 33-byte buffer, so later changes to
             // the caller's array do not reach handlers. More than 33 bytes throws
             // ArgumentException, and null throws.
-            Array.ConstrainedCopy(rawTuningInfo, 0, s.RawDabTuningInfo, 0, rawTuningInfo.Length);
+            Array.ConstrainedCopy(rawTuningInfo, 0, _station.RawDabTuningInfo, 0, rawTuningInfo.Length);
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace DABRadio
         /// <value>The name of the station.</value>
         public string StationName
         {
-            get { return s.StationName; }
+            get { return _station.StationName; }
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace DABRadio
         /// <value>The multiplex.</value>
         public string Multiplex
         {
-            get { return s.Multiplex; }
+            get { return _station.Multiplex; }
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace DABRadio
         /// <value>The frequency.</value>
         public string Frequency
         {
-            get { return s.FmFrequency; }
+            get { return _station.FmFrequency; }
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace DABRadio
         /// <value>The genre.</value>
         public string Genre
         {
-            get { return s.Genre; }
+            get { return _station.Genre; }
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace DABRadio
         /// <value>The tuning status.</value>
         public TuningStatus Tuning
         {
-            get { return s.Tuning; }
+            get { return _station.Tuning; }
         }
         /// <summary>
         /// Gets the Raw DAB tuning Info for this station 
@@ -204,7 +204,7 @@ namespace DABRadio
         { 
             // Hands out the internal buffer, so a handler writing into it changes what every later
             // handler sees.
-            get {return s.RawDabTuningInfo;} 
+            get {return _station.RawDabTuningInfo;} 
         }
     }
 
