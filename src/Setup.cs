@@ -108,19 +108,19 @@ namespace DABRadio
             try
             {
                 object none;
-                string big1, big2;
+                string resultValue, resultText;
 
                 // value carries the button index. It is used both to read the current name as the
                 // dialog default and to update that same button.
                 var result = this.CF_systemDisplayDialog(CF_Dialogs.NameDialog, this.pluginLang.ReadField(Setup.LanguageSetupSection + "DISPLAYNAME"), this.ButtonValue[(int)value],
-                    null, out big1, out big2, out none, null,
+                    null, out resultValue, out resultText, out none, null,
                     true, true, true, true, false, false, 1);
 
                 if (result == DialogResult.OK)
                 {
                     // save changes and close this menu
-                    this.pluginLang.WriteField(LanguageAppSection + "DISPLAYNAME", big1);
-                    this.ButtonValue[(int)value] = big1;
+                    this.pluginLang.WriteField(LanguageAppSection + "DISPLAYNAME", resultValue);
+                    this.ButtonValue[(int)value] = resultValue;
                 }
             }
             catch (Exception ex)
@@ -196,29 +196,27 @@ namespace DABRadio
             try
             {
                 object none;
-                string big1, big2;
+                string resultValue, resultText;
                 CFPlugin.CFComPort[] ports = this.CF_getSerialPorts();
                 // Slot 0 is always None with value "-1", so the array is one longer than the port
-                // list and th stays one ahead of i.
+                // list.
                 CFControls.CFListViewItem[] comPorts = new CFControls.CFListViewItem[1 + ports.Length];
                 comPorts[0] = new CFControls.CFListViewItem(LanguageReader.GetText("/APPLANG/GENERIC/NONE"), "-1", -1, false);
-                int th = 1;
                 for (int i = 0; i < ports.Length; i++)
                 {
-                    comPorts[th] = new CFControls.CFListViewItem(ports[i].Name, ports[i].Port.ToString(), -1, false); ;
-                    th++;
+                    comPorts[i + 1] = new CFControls.CFListViewItem(ports[i].Name, ports[i].Port.ToString(), -1, false);
                 }
 
                 var result = this.CF_systemDisplayDialog(CF_Dialogs.ListDialog, this.pluginLang.ReadField(Setup.LanguageAppSection + "DABRADIOPORTTEXT"), LanguageReader.GetText(Setup.LanguageSetupSection + "PORTS"),
-                    this.ButtonValue[(int)value], out big1, out big2, out none,
+                    this.ButtonValue[(int)value], out resultValue, out resultText, out none,
                     comPorts, false, false, false, false, false, false, 1);
 
 
                 if (result == DialogResult.OK)
                 {
-                    // big1 is the value of the chosen item: the port number, or "-1" for None.
-                    this.pluginConfig.WriteField("/APPCONFIG/COMPORT", big1);
-                    this.ButtonValue[(int)value] = big1 == "-1" ? LanguageReader.GetText("/APPLANG/GENERIC/NONE") : "COM" + big1;
+                    // resultValue is the value of the chosen item: the port number, or "-1" for None.
+                    this.pluginConfig.WriteField("/APPCONFIG/COMPORT", resultValue);
+                    this.ButtonValue[(int)value] = resultValue == "-1" ? LanguageReader.GetText("/APPLANG/GENERIC/NONE") : "COM" + resultValue;
                 }
             }
             catch (Exception ex)
@@ -246,19 +244,19 @@ namespace DABRadio
                 }
 
                 object none;
-                string big1, big2;
+                string resultValue, resultText;
 
                 var result = this.CF_systemDisplayDialog(CF_Dialogs.ListDialog, LanguageReader.GetText(Setup.LanguageSetupSection + "RADIOLINETEXT"), LanguageReader.GetText(Setup.LanguageSetupSection + "INPUTS"),
-                    this.ButtonValue[(int)value], out big1, out big2, out none,
+                    this.ButtonValue[(int)value], out resultValue, out resultText, out none,
                     playbackDevices, false, false, false, false, false, false, 1);
 
 
                 if (result == DialogResult.OK)
                 {
-                    this.pluginConfig.WriteField("/APPCONFIG/PBLINEIN", big1);
+                    this.pluginConfig.WriteField("/APPCONFIG/PBLINEIN", resultValue);
                     // The button text is rebuilt from the saved ID rather than taken from the
                     // dialog, so it shows the device name.
-                    this.ButtonValue[(int)value] = this.PlaybackLineDeviceText(big1);
+                    this.ButtonValue[(int)value] = this.PlaybackLineDeviceText(resultValue);
                 }
             }
             catch (Exception ex)
@@ -285,19 +283,19 @@ namespace DABRadio
                 }
 
                 object none;
-                string big1, big2;
+                string resultValue, resultText;
 
                 var result = this.CF_systemDisplayDialog(CF_Dialogs.ListDialog, LanguageReader.GetText(Setup.LanguageSetupSection + "RADIOLINETEXT"), LanguageReader.GetText(Setup.LanguageSetupSection + "INPUTS"),
-                    this.ButtonValue[(int)value], out big1, out big2, out none,
+                    this.ButtonValue[(int)value], out resultValue, out resultText, out none,
                     recordDevices, false, false, false, false, false, false, 1);
 
 
                 if (result == DialogResult.OK)
                 {
-                    this.pluginConfig.WriteField("/APPCONFIG/LINEIN", big1);
+                    this.pluginConfig.WriteField("/APPCONFIG/LINEIN", resultValue);
                     // As with the playback line, the shown name comes from a fresh lookup of the
                     // saved ID.
-                    this.ButtonValue[(int)value] = this.RecordLineDeviceText(big1);
+                    this.ButtonValue[(int)value] = this.RecordLineDeviceText(resultValue);
                 }
             }
             catch (Exception ex)
