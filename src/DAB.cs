@@ -40,7 +40,7 @@ namespace DABRadio
                 
                 _dabRadio = new Venice5.Venice5Slave();
                 _dabRadio.DabScanEvent += _DabRadio_DabScanEvent;
-                _dabRadio.DabStationPreviewEvent += DabRadioDabStationPreviewPreviewEvent;
+                _dabRadio.DabStationPreviewEvent += _DabRadio_DabStationPreviewEvent;
                 _dabRadio.DabTuneEvent += _DabRadio_DabTuneEvent;
                 _dabRadio.DisplayFaultEvent += _DabRadio_DisplayFaultEvent;
                 _dabRadio.FmScanEvent += _DabRadio_FmScanEvent;
@@ -70,7 +70,7 @@ namespace DABRadio
             try
             {
                 _dabRadio.DabScanEvent -= _DabRadio_DabScanEvent;
-                _dabRadio.DabStationPreviewEvent -= DabRadioDabStationPreviewPreviewEvent;
+                _dabRadio.DabStationPreviewEvent -= _DabRadio_DabStationPreviewEvent;
                 _dabRadio.DabTuneEvent -= _DabRadio_DabTuneEvent;
                 _dabRadio.DisplayFaultEvent -= _DabRadio_DisplayFaultEvent;
                 _dabRadio.FmScanEvent -= _DabRadio_FmScanEvent;
@@ -1582,8 +1582,7 @@ namespace DABRadio
             // the UI thread, so when called off-thread it returns before the radio is off.
             if (InvokeRequired)
             {
-                var tmpDelegate = new DabPowerDownDelegate(DabRadioPowerDown);
-                BeginInvoke(tmpDelegate);
+                BeginInvoke(new DabPowerDownDelegate(DabRadioPowerDown));
                 return;
             }
 
@@ -1765,7 +1764,7 @@ namespace DABRadio
         /// <summary>
         /// Detect when radio is in DAB Preview mode
         /// </summary>
-        private void DabRadioDabStationPreviewPreviewEvent(object sender, DabStationEventArgs e)
+        private void _DabRadio_DabStationPreviewEvent(object sender, DabStationEventArgs e)
         {
             string stationName = e.DABNewStation.StationName;
 
